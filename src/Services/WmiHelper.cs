@@ -59,6 +59,12 @@ public static class WmiHelper
     }
 
     /// <summary>
+    /// 기본 네임스페이스에서 프로퍼티 이름을 나열해 조회합니다.
+    /// </summary>
+    public static List<Dictionary<string, string?>> Query(string wmiClass, params string[] properties)
+        => Query(wmiClass, properties, null);
+
+    /// <summary>
     /// 단일 프로퍼티 값을 WMI에서 안전하게 조회합니다.
     /// </summary>
     public static string? QuerySingleValue(string wmiClass, string property, string? wmiNamespace = null)
