@@ -55,8 +55,6 @@ public class ApiClient
         // Flatten for API
         var payload = new
         {
-            username,
-            password,
             userName = report.UserName,
             department = report.Department,
             notes = report.Notes,
@@ -155,8 +153,13 @@ public class ApiClient
             // camelCase is set explicitly here. The anonymous members are already camelCase, so
             // the policy mainly governs any nested model objects passed through as-is, such as
             // NetworkAdapters.
-            var response = await _http.PostAsJsonAsync($"{_baseUrl}/api/inspection", payload,
-                new System.Text.Json.JsonSerializerOptions { PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase });
+            // The login ID (username) and the display name (userName) differ only in case, which
+            // System.Text.Json refuses in one anonymous type, so the credentials join the node.
+            var body = JsonSerializer.SerializeToNode(payload,
+                new System.Text.Json.JsonSerializerOptions { PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.CamelCase })!;
+            body["username"] = username;
+            body["password"] = password;
+            var response = await _http.PostAsJsonAsync($"{_baseUrl}/api/inspection", body);
 
             if (response.IsSuccessStatusCode)
             {
