@@ -5,7 +5,7 @@ using PCInspection.Agent.Models;
 
 namespace PCInspection.Agent;
 
-public class ApiClient
+public class ApiClient : IDisposable
 {
     private readonly HttpClient _http;
     private readonly string _baseUrl;
@@ -17,6 +17,8 @@ public class ApiClient
         // fails with an exception, which the catch blocks turn into a failed result.
         _http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
     }
+
+    public void Dispose() => _http.Dispose();
 
     /// <summary>
     /// Never throws: transport errors and non-success statuses both come back as Success = false,

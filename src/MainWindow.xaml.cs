@@ -57,7 +57,7 @@ public partial class MainWindow : Window
             // This runs on the UI thread before any await, so the controls are touched directly.
             StatusText.Text = "서버 인증 확인 중...";
 
-            var client = new ApiClient(serverUrl);
+            using var client = new ApiClient(serverUrl);
             var (success, loginMsg, displayName, department) = await client.ValidateLoginAsync(username, password);
 
             if (!success)
